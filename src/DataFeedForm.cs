@@ -124,7 +124,9 @@ namespace RenneBex {
         private void setDirDownload(string path,bool download) {
             if (!download) {
                 Registry.SetValue(KEY_NAME, path, "0");
-            } 
+            } else {
+                Registry.SetValue(KEY_NAME, path, "1");
+            }
         }
         private bool getDirDownload(string path) {
             try {
@@ -178,6 +180,10 @@ namespace RenneBex {
                 }
             }
             return RemoveBom(data);
+        }
+
+        private void downloadFile(string link, string path) {
+            File.WriteAllText(path, DownloadString(link));
         }
         Random random = new Random();
 
@@ -281,6 +287,7 @@ namespace RenneBex {
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             InitializeComponent();
+            ENDPOINTS_URL = Environment.GetEnvironmentVariable("ENDPOINTS_URL") ?? ENDPOINTS_URL;
             string endpointsResults = DownloadString(ENDPOINTS_URL+"?email="+getUsername()+"&v="+LoginForm.version);
             string[] endpoints = endpointsResults.Split(new string[] { "|" }, StringSplitOptions.None);
             GET_NEWS_URL = endpoints[0];
