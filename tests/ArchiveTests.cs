@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -28,7 +27,7 @@ namespace DataFeedClient.Tests
             Assert.True(File.Exists(Path.Combine(folder, "EOD", "MASTER")));
             Assert.False(Directory.Exists(Path.Combine(folder, "temp")));
             Assert.False(Directory.Exists(Path.Combine(folder, "Intraday")));
-            var companies = (List<Company>)typeof(DataFeedForm).GetField("companies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+            var companies = companiesOf(window);
             Assert.Equal(new[] { "VNM", "FPT", "SHB", "VNINDEX" }, companies.Select(c => c.symbol));
             Assert.All(companies, c => Assert.True(File.Exists(c.datFiles[MasterDataType.EOD])));
             find<Button>(window, "logoutBt").PerformClick();

@@ -1,14 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using ProFinDatClient2;
 using RenneBex;
+using RenneBex.objects;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -69,6 +72,18 @@ namespace DataFeedClient.Tests
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Pumps the UI for a while, so the window's threads can run their passes.</summary>
+        public static void pump(int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            waitFor(() => DateTime.Now > end, seconds + 1);
+        }
+
+        public static List<Company> companiesOf(DataFeedForm window)
+        {
+            return (List<Company>)typeof(DataFeedForm).GetField("companies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
         }
 
         public static T find<T>(Form form, string name) where T : Control
