@@ -27,14 +27,14 @@ def metastock_date(yyyymmdd):
 
 
 def archive(name):
-    """A zip with MASTER and one F<n>.DAT a symbol; only EOD holds records (its daily history)."""
-    symbols = sorted(DATA["history"])
-    names = {c["symbol"]: c["company"] for c in DATA["companies"]}
+    """A zip with MASTER and one F<n>.DAT a company; only EOD holds records (its daily history)."""
+    companies = DATA["companies"]
     master = bytearray(53)
-    master[0:4] = struct.pack("<HH", len(symbols), len(symbols))
+    master[0:4] = struct.pack("<HH", len(companies), len(companies))
     buffer = io.BytesIO()
     with zipfile.ZipFile(buffer, "w") as archive_file:
-        for number, symbol in enumerate(symbols, 1):
+        for number, company in enumerate(companies, 1):
+            symbol = company["symbol"]
             bars = DATA["history"][symbol] if name == "EOD" else []
             dat = bytearray(28)
             dat[2:4] = struct.pack("<H", len(bars) + 1)
@@ -43,7 +43,7 @@ def archive(name):
             archive_file.writestr("F%d.DAT" % number, bytes(dat))
             record = bytearray(53)
             record[0], record[3], record[4] = number, 28, 7
-            record[7:23] = names.get(symbol, symbol).encode("ascii", "replace")[:16].ljust(16)
+            record[7:23] = company["company"].encode("ascii", "replace")[:16].ljust(16)
             if bars:
                 record[25:33] = mbf(metastock_date(bars[0][0])) + mbf(metastock_date(bars[-1][0]))
             record[33] = ord(ARCHIVES[name])

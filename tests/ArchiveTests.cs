@@ -28,7 +28,7 @@ namespace DataFeedClient.Tests
             Assert.False(Directory.Exists(Path.Combine(folder, "temp")));
             Assert.False(Directory.Exists(Path.Combine(folder, "Intraday")));
             var companies = companiesOf(window);
-            Assert.Equal(new[] { "VNM", "FPT", "SHB", "VNINDEX" }, companies.Select(c => c.symbol));
+            Assert.Equal(new[] { "VNM", "FPT", "SHB" }, companies.Select(c => c.symbol));
             Assert.All(companies, c => Assert.True(File.Exists(c.datFiles[MasterDataType.EOD])));
             find<Button>(window, "logoutBt").PerformClick();
         }
