@@ -96,6 +96,7 @@ namespace DataFeedClient.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "profindat-" + Guid.NewGuid().ToString("N"));
             Registry.SetValue(KEY_NAME, "SAVEPATHPROFINCDAT", folder);
+            Registry.SetValue(KEY_NAME, "EOD", "1");
             return folder;
         }
 
