@@ -6,6 +6,7 @@ using RenneBex.io;
 using System.Windows.Forms;
 using RenneBex.objects;
 using System.IO.Compression;
+using System.Threading;
 
 namespace RenneBex
 {
@@ -13,8 +14,8 @@ namespace RenneBex
     {
         /// <summary>
         /// Downloads each archive in FREE_ZIP_URL, unpacks it into its own folder under the chosen
-        /// path and reads the MASTER index files into companies; the whole pass repeats until one
-        /// run finishes without an exception.
+        /// path and reads the MASTER index files into companies; the whole pass repeats, a second
+        /// apart, until one run finishes without an exception or three runs have failed.
         /// </summary>
         private void WriteBigData()
             {
@@ -24,8 +25,9 @@ namespace RenneBex
 
 
                 // A failure anywhere in the pass restarts it from the first archive, so archives
-                // that already succeeded are fetched again; there is no retry limit.
-                while (true)
+                // that already succeeded are fetched again, up to three passes.
+                int tryCounter = 0;
+                while (tryCounter < 3)
                 {
                     try
                     {
@@ -62,12 +64,12 @@ namespace RenneBex
                                 SetControlPropertyThreadSafe(statusLB, "Text", "Đang chuẩn bị dữ liệu "+ item.path);
                                 try
                                 {
-                                    // An extraction failure is swallowed, so the MASTER scan below
-                                    // runs on whatever files are present.
+                                    // An extraction failure fails the pass like a download failure.
                                     ZipFile.ExtractToDirectory(dest, TODAY_MKT_FOLDER);
 
                                 }catch (Exception ex)
                                 {
+                                    throw;
                                 }
                                 // The three index folders are fixed names under the chosen root
                                 // rather than under this archive's folder, so each archive's pass
@@ -144,13 +146,14 @@ namespace RenneBex
                             intradayThread.Abort();
                             intradayThread = null;
                         }
-                        
+                        tryCounter++;
+                        Thread.Sleep(1000);
                     }
                     
                 }  
-                // Reached only after a full pass succeeds; removes the shared download file.
+                // Removes the shared download file, then tells whether a full pass succeeded.
                 deleteDirectory(String.Format("{0}/temp", folderPathTextBox.Text));
-                SetControlPropertyThreadSafe(statusLB, "Text", "Đã tải xong dữ liệu");
+                SetControlPropertyThreadSafe(statusLB, "Text", tryCounter < 3 ? "Đã tải xong dữ liệu" : "Lỗi tải dữ liệu");
                 return;
             }            
         

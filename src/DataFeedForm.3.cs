@@ -100,9 +100,10 @@ namespace RenneBex
                 inst.SaveDatabase();
                 SetControlPropertyThreadSafe(amiLabel, "Text", "Xong");
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // Any exception ends here and shows "..." instead of "Xong".
+                // Any exception ends here, is logged and shows "..." instead of "Xong".
+                logToFile("WriteAmiData", e.Message, true);
                 SetControlPropertyThreadSafe(amiLabel, "Text", "...");
             }
         }

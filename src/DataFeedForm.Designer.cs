@@ -240,6 +240,7 @@ namespace RenneBex
                     {
                         if (process.ProcessName.Contains("AmiBroker"))
                             NativeMethod.SendMessage(process.Handle, 14024, IntPtr.Zero, IntPtr.Zero);
+                        process.Dispose();
                     }
 
                     SetControlPropertyThreadSafe(sttIntradayLb,

@@ -115,8 +115,7 @@ namespace RenneBex {
         }
         private bool getFirstUse() {
             try {
-                int value = int.Parse((string)Registry.GetValue(KEY_NAME, KEY_NAME_NAME, "0"));
-                return false;
+                return int.Parse((string)Registry.GetValue(KEY_NAME, KEY_NAME_NAME, "0")) != 1;
             } catch (Exception e) {
                 return true;
             }
@@ -165,8 +164,10 @@ namespace RenneBex {
             return p.Replace("\0", "").Trim(new char[] { '\uFEFF', '\u200B' });
         }
 
-        private string DownloadString(string link) {
+        // Retries a second apart; after tryLimit failed tries the last error is thrown.
+        private string DownloadString(string link, int tryLimit = int.MaxValue) {
             string data = "";
+            int tryCounter = 0;
             while (true) {
                 try {
                     using (WebClient client = new WebClient()) {
@@ -176,7 +177,9 @@ namespace RenneBex {
                     }
                 }
                 catch (Exception e) {
-
+                    if (++tryCounter == tryLimit)
+                        throw;
+                    Thread.Sleep(1000);
                 }
             }
             return RemoveBom(data);
@@ -288,7 +291,7 @@ namespace RenneBex {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             InitializeComponent();
             ENDPOINTS_URL = Environment.GetEnvironmentVariable("ENDPOINTS_URL") ?? ENDPOINTS_URL;
-            string endpointsResults = DownloadString(ENDPOINTS_URL+"?email="+getUsername()+"&v="+LoginForm.version);
+            string endpointsResults = DownloadString(ENDPOINTS_URL+"?email="+Uri.EscapeDataString(getUsername())+"&v="+LoginForm.version, 3);
             string[] endpoints = endpointsResults.Split(new string[] { "|" }, StringSplitOptions.None);
             GET_NEWS_URL = endpoints[0];
             URL_INTRADAY_REALTIME = endpoints[1];
@@ -318,8 +321,8 @@ namespace RenneBex {
             nameTB.Text = nameOfUser;
             KEY_NAME_NAME += version;
             
-            string URL_CHECK1P = CACHE_URL+"?email=" + getUsername()+"&v="+LoginForm.version;
-            string RES_1P = DownloadString(URL_CHECK1P);
+            string URL_CHECK1P = CACHE_URL+"?email=" + Uri.EscapeDataString(getUsername())+"&v="+LoginForm.version;
+            string RES_1P = DownloadString(URL_CHECK1P, 3);
             dynamic dynObj = JObject.Parse(RES_1P); 
             FREE_ZIP_URL = dynObj.FREE;
             if (this.expiredDate > 0) {
@@ -331,8 +334,8 @@ namespace RenneBex {
                 }
             }
 
-            URL_EOD_REALTIME = URL_EOD_REALTIME + "&v=" + LoginForm.version+"&email="+getUsername();
-            URL_INTRADAY_REALTIME = URL_INTRADAY_REALTIME + "&v=" + LoginForm.version+"&email="+getUsername();
+            URL_EOD_REALTIME = URL_EOD_REALTIME + "&v=" + LoginForm.version+"&email="+Uri.EscapeDataString(getUsername());
+            URL_INTRADAY_REALTIME = URL_INTRADAY_REALTIME + "&v=" + LoginForm.version+"&email="+Uri.EscapeDataString(getUsername());
             versionLB.Text = LoginForm.version.ToString();
             DateTime d = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             vipTB.Text = "Tài khoản là " + package_name + " tới " + d.AddSeconds(expiredDate).ToString("dd/MM/yyyy");

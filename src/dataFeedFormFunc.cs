@@ -86,7 +86,7 @@ namespace RenneBex
                     }
                 }
                     
-                var url = CHECK1P_URL + "?email=" + getUsername();
+                var url = CHECK1P_URL + "?email=" + Uri.EscapeDataString(getUsername());
                 
                 var c1p = DownloadString(url);
                 // Sign-out only when both the server value and the stored checksum are non-empty

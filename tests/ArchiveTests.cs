@@ -34,6 +34,18 @@ namespace DataFeedClient.Tests
         }
 
         [Fact]
+        public void AnArchiveThatCannotBeSavedEndsThePassWithAnError()
+        {
+            string folder = useDataFolder();
+            Directory.CreateDirectory(Path.Combine(folder, "temp", "MetaStock.zip"));
+            signIn("quang@example.com");
+            DataFeedForm window = dataWindow();
+            waitForStatus(window, "Lỗi tải dữ liệu");
+            Assert.False(Directory.Exists(Path.Combine(folder, "temp")));
+            find<Button>(window, "logoutBt").PerformClick();
+        }
+
+        [Fact]
         public void APathSwitchedOffInTheSettingsIsRemovedAndNotDownloaded()
         {
             string folder = useDataFolder();

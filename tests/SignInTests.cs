@@ -45,6 +45,24 @@ namespace DataFeedClient.Tests
         }
 
         [Fact]
+        public void AnEndpointListThatKeepsFailingEndsTheSignInWithTheServersReply()
+        {
+            int windows = Application.OpenForms.OfType<DataFeedForm>().Count();
+            System.Environment.SetEnvironmentVariable("ENDPOINTS_URL", server.url + "/missing");
+            try
+            {
+                var login = signIn("khoa@example.com");
+                Assert.True(login.Visible);
+                Assert.Equal("not found", find<Label>(login, "messageLB").Text);
+                Assert.Equal(windows, Application.OpenForms.OfType<DataFeedForm>().Count());
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("ENDPOINTS_URL", server.url + "/cache/endpoints.php");
+            }
+        }
+
+        [Fact]
         public void ASignInElsewhereSendsTheWindowBackToSignIn()
         {
             useDataFolder();
