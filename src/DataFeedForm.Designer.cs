@@ -31,8 +31,8 @@ namespace RenneBex
             this.startButton = new System.Windows.Forms.Button();
             this.logoutBt = new System.Windows.Forms.Button();
             this.askBT = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
-            this.basicBtn = new System.Windows.Forms.Button();
+            this.websiteBT = new System.Windows.Forms.Button();
+            this.chatBT = new System.Windows.Forms.Button();
             this.amiBt = new System.Windows.Forms.Button();
             this.statusLB = new System.Windows.Forms.Label();
             this.sttIntradayLb = new System.Windows.Forms.Label();
@@ -83,12 +83,12 @@ namespace RenneBex
             this.askBT.Bounds = new System.Drawing.Rectangle(225, 105, 100, 30);
             this.askBT.Text = "Hỏi đáp";
             this.askBT.Click += new System.EventHandler(this.askBT_Click);
-            this.button1.Bounds = new System.Drawing.Rectangle(330, 105, 100, 30);
-            this.button1.Text = "Trang chủ";
-            this.button1.Click += new System.EventHandler(this.button1_Click);
-            this.basicBtn.Bounds = new System.Drawing.Rectangle(435, 105, 100, 30);
-            this.basicBtn.Text = "Hỗ trợ";
-            this.basicBtn.Click += new System.EventHandler(this.chatBT_Click);
+            this.websiteBT.Bounds = new System.Drawing.Rectangle(330, 105, 100, 30);
+            this.websiteBT.Text = "Trang chủ";
+            this.websiteBT.Click += new System.EventHandler(this.websiteBT_Click);
+            this.chatBT.Bounds = new System.Drawing.Rectangle(435, 105, 100, 30);
+            this.chatBT.Text = "Hỗ trợ";
+            this.chatBT.Click += new System.EventHandler(this.chatBT_Click);
             this.amiBt.Bounds = new System.Drawing.Rectangle(540, 105, 85, 30);
             this.amiBt.Text = "AmiBroker";
             this.amiBt.Click += new System.EventHandler(this.amiBt_Click);
@@ -104,7 +104,7 @@ namespace RenneBex
             this.cbLabel.Text = "TIN TỨC";
             this.notifyIcon.Text = "ProFinDat Client";
             this.notifyIcon.MouseDoubleClick += new System.Windows.Forms.MouseEventHandler(this.notifyIcon_MouseDoubleClick);
-            this.Controls.AddRange(new System.Windows.Forms.Control[] { this.pictureBox1, this.nameTB, this.vipTB, this.versionLB, this.minimizeBT, this.CloseBT, this.savePathLB, this.folderPathTextBox, this.selectBT, this.settingBtn, this.startButton, this.logoutBt, this.askBT, this.button1, this.basicBtn, this.amiBt, this.statusLB, this.sttIntradayLb, this.amiLabel, this.pictureBox2, this.cbLabel });
+            this.Controls.AddRange(new System.Windows.Forms.Control[] { this.pictureBox1, this.nameTB, this.vipTB, this.versionLB, this.minimizeBT, this.CloseBT, this.savePathLB, this.folderPathTextBox, this.selectBT, this.settingBtn, this.startButton, this.logoutBt, this.askBT, this.websiteBT, this.chatBT, this.amiBt, this.statusLB, this.sttIntradayLb, this.amiLabel, this.pictureBox2, this.cbLabel });
             for (int i = 0; i < 5; i++)
             {
                 System.Windows.Forms.Label newsTitleLabel = new System.Windows.Forms.Label();
@@ -120,9 +120,9 @@ namespace RenneBex
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
             this.Name = "DataFeedForm";
             this.Text = "ProFinDat Client";
-            this.Resize += new System.EventHandler(this.TrayMinimizerForm_Resize);
+            this.Resize += new System.EventHandler(this.DataFeedForm_Resize);
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.DataFeedForm_FormClosed);
-            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.LoginForm_MouseDown);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.DataFeedForm_MouseDown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -458,7 +458,7 @@ namespace RenneBex
             this.WindowState = FormWindowState.Minimized;
         }
 
-        private void TrayMinimizerForm_Resize(object sender, System.EventArgs e)
+        private void DataFeedForm_Resize(object sender, System.EventArgs e)
         {
             //When you click minimize, hide from task bar and display in system tray
             notifyIcon.BalloonTipTitle = "ProFinDat Client";
@@ -535,7 +535,7 @@ namespace RenneBex
             System.Diagnostics.Process.Start(WEBSITE_BANGGIA);
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void websiteBT_Click(object sender, EventArgs e)
         {
             System.Diagnostics.Process.Start(WEBSITE);
         }

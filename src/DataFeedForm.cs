@@ -224,10 +224,10 @@ namespace RenneBex {
         private Button logoutBt;
         private Button askBT;
         private Button amiBt;
-        private Button button1;
+        private Button websiteBT;
         private Button settingBtn;
         private Label amiLabel;
-        private Button basicBtn;
+        private Button chatBT;
 
         protected override void WndProc(ref Message m) {
             switch (m.Msg) {
@@ -372,7 +372,7 @@ namespace RenneBex {
 
         
 
-        private void LoginForm_MouseDown(object sender, MouseEventArgs e) {
+        private void DataFeedForm_MouseDown(object sender, MouseEventArgs e) {
 
             if (e.Button == MouseButtons.Left) {
                 ReleaseCapture();
