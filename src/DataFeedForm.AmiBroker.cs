@@ -15,9 +15,9 @@ namespace RenneBex
             {
                 // Late binding by ProgID with dynamic means member names below are checked only at
                 // run time.
-                Type getType = Type.GetTypeFromProgID("Broker.Application");
+                Type brokerType = Type.GetTypeFromProgID("Broker.Application");
 
-                dynamic inst = Activator.CreateInstance(getType);
+                dynamic inst = Activator.CreateInstance(brokerType);
 
                 SetControlPropertyThreadSafe(amiLabel, "Text", "Đang cập nhật icb");
                 // icb.txt is written next to the running program's executable; with no such

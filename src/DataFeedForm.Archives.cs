@@ -13,7 +13,7 @@ namespace RenneBex
     public partial class DataFeedForm : Form
     {
         /// <summary>
-        /// Downloads each archive in FREE_ZIP_URL, unpacks it into its own folder under the chosen
+        /// Downloads each archive in ZIP_URLS, unpacks it into its own folder under the chosen
         /// path and reads the MASTER index files into companies; the whole pass repeats, a second
         /// apart, until one run finishes without an exception or three runs have failed.
         /// </summary>
@@ -36,7 +36,7 @@ namespace RenneBex
                         using (WebClient wc = new WebClient())
                         {
                         wc.Encoding = Encoding.UTF8;
-                        foreach (var item in FREE_ZIP_URL)
+                        foreach (var item in ZIP_URLS)
                         {
 
                             string TODAY_MKT_FOLDER = String.Format("{0}/{1}",
@@ -51,11 +51,11 @@ namespace RenneBex
                             }
                             else
                             {
-                                string FREE_FILE_URL = item.url.ToString();
+                                string ZIP_URL = item.url.ToString();
                                 // Every archive goes to the same temp file, so each download
                                 // overwrites the previous one.
                                 string dest = String.Format("{0}/temp/MetaStock.zip",folderPathTextBox.Text);
-                                wc.DownloadFile(FREE_FILE_URL, dest);
+                                wc.DownloadFile(ZIP_URL, dest);
 
 
                                 // The folder is cleared first because ExtractToDirectory throws if
@@ -74,12 +74,12 @@ namespace RenneBex
                                 // The three index folders are fixed names under the chosen root
                                 // rather than under this archive's folder, so each archive's pass
                                 // rescans all of them into the same companies list.
-                                string FREE_PATH_EOD = String.Format("{0}/EOD", folderPathTextBox.Text);
-                                if (Directory.Exists(FREE_PATH_EOD))
+                                string PATH_EOD = String.Format("{0}/EOD", folderPathTextBox.Text);
+                                if (Directory.Exists(PATH_EOD))
                                 {
                                     // A MASTER file that fails to parse is skipped so the
                                     // remaining files are still read.
-                                    foreach (string newFilename in Directory.EnumerateFiles(FREE_PATH_EOD, "MASTER", SearchOption.AllDirectories))
+                                    foreach (string newFilename in Directory.EnumerateFiles(PATH_EOD, "MASTER", SearchOption.AllDirectories))
                                     {
                                         try
                                         {
@@ -93,10 +93,10 @@ namespace RenneBex
 
                                     }
                                 }
-                                string FREE_PATH_INTRA_EOD = String.Format("{0}/Intraday", folderPathTextBox.Text);
-                                if (Directory.Exists(FREE_PATH_INTRA_EOD))
+                                string PATH_INTRADAY = String.Format("{0}/Intraday", folderPathTextBox.Text);
+                                if (Directory.Exists(PATH_INTRADAY))
                                 {
-                                    foreach (string newFilename in Directory.EnumerateFiles(FREE_PATH_INTRA_EOD, "MASTER", SearchOption.AllDirectories))
+                                    foreach (string newFilename in Directory.EnumerateFiles(PATH_INTRADAY, "MASTER", SearchOption.AllDirectories))
                                     {
                                         try
                                         {
@@ -109,10 +109,10 @@ namespace RenneBex
                                         }
                                     }
                                 }
-                                string FREE_PATH_INTRAM_EOD = String.Format("{0}/IntradayM", folderPathTextBox.Text);
-                                if (Directory.Exists(FREE_PATH_INTRAM_EOD))
+                                string PATH_INTRADAY_M = String.Format("{0}/IntradayM", folderPathTextBox.Text);
+                                if (Directory.Exists(PATH_INTRADAY_M))
                                 {
-                                    foreach (string newFilename in Directory.EnumerateFiles(FREE_PATH_INTRAM_EOD, "MASTER", SearchOption.AllDirectories))
+                                    foreach (string newFilename in Directory.EnumerateFiles(PATH_INTRADAY_M, "MASTER", SearchOption.AllDirectories))
                                     {
                                         try
                                         {

@@ -511,7 +511,7 @@ namespace RenneBex
                 FlowLayoutPanel pathPanel = new FlowLayoutPanel();
                 pathPanel.Dock = DockStyle.Fill;
                 pathPanel.FlowDirection = FlowDirection.TopDown;
-                foreach (var item in FREE_ZIP_URL)
+                foreach (var item in ZIP_URLS)
                 {
                     CheckBox pathBox = new CheckBox();
                     pathBox.Text = item.path.ToString();

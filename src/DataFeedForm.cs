@@ -69,7 +69,7 @@ namespace RenneBex {
         string URL_MARKET = "";
         string CACHE_URL = "";
         string ICB_URL = "";
-        dynamic FREE_ZIP_URL = "";
+        dynamic ZIP_URLS = "";
         string WEBSITE = "";
         string WEBSITE_HUONGDAN = "";
         string WEBSITE_BANGGIA = "";
@@ -321,16 +321,16 @@ namespace RenneBex {
             nameTB.Text = nameOfUser;
             KEY_NAME_NAME += version;
             
-            string URL_CHECK1P = CACHE_URL+"?email=" + Uri.EscapeDataString(getUsername())+"&v="+LoginForm.version;
-            string RES_1P = DownloadString(URL_CHECK1P, 3);
-            dynamic dynObj = JObject.Parse(RES_1P); 
-            FREE_ZIP_URL = dynObj.FREE;
+            string URL_CACHE = CACHE_URL+"?email=" + Uri.EscapeDataString(getUsername())+"&v="+LoginForm.version;
+            string RES_CACHE = DownloadString(URL_CACHE, 3);
+            dynamic dynObj = JObject.Parse(RES_CACHE); 
+            ZIP_URLS = dynObj.FREE;
             if (this.expiredDate > 0) {
                 if (this.package_name == "BASIC") {
-                    FREE_ZIP_URL = dynObj.BASIC;
+                    ZIP_URLS = dynObj.BASIC;
                 }
                 else if (this.package_name == "PROFESSIONAL") {
-                    FREE_ZIP_URL = dynObj.PROFESSIONAL;
+                    ZIP_URLS = dynObj.PROFESSIONAL;
                 }
             }
 
