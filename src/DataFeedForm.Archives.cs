@@ -62,15 +62,8 @@ namespace RenneBex
                                 // a target file already exists.
                                 deleteDirectory(TODAY_MKT_FOLDER);
                                 SetControlPropertyThreadSafe(statusLB, "Text", "Đang chuẩn bị dữ liệu "+ item.path);
-                                try
-                                {
-                                    // An extraction failure fails the pass like a download failure.
-                                    ZipFile.ExtractToDirectory(dest, TODAY_MKT_FOLDER);
-
-                                }catch (Exception ex)
-                                {
-                                    throw;
-                                }
+                                // An extraction failure fails the pass like a download failure.
+                                ZipFile.ExtractToDirectory(dest, TODAY_MKT_FOLDER);
                                 // The three index folders are fixed names under the chosen root
                                 // rather than under this archive's folder, so each archive's pass
                                 // rescans all of them into the same companies list.
@@ -154,7 +147,6 @@ namespace RenneBex
                 // Removes the shared download file, then tells whether a full pass succeeded.
                 deleteDirectory(String.Format("{0}/temp", folderPathTextBox.Text));
                 SetControlPropertyThreadSafe(statusLB, "Text", tryCounter < 3 ? "Đã tải xong dữ liệu" : "Lỗi tải dữ liệu");
-                return;
             }            
         
     }

@@ -49,9 +49,9 @@ namespace RenneBex
 					string exchangeId = json["data"][index]["stock_exchange_company_id"].ToString();
 					// Keys are lowercased and trimmed, so " ABC" and "abc" collide and the second
 					// one throws on Add; lookups must normalise the same way.
-					hashStockExchange.Add(symbol.ToLower().Trim(), json["data"][index]["stock_exchange_company_id"].ToString());
+					hashStockExchange.Add(symbol.ToLower().Trim(), exchangeId);
 					hashStockIcb.Add(symbol.ToLower().Trim(), json["data"][index]["icb"].ToString());
-					hashStockName.Add(symbol.ToLower().Trim(), json["data"][index]["company"].ToString());
+					hashStockName.Add(symbol.ToLower().Trim(), companyName);
 					// Ratios are parsed with en-US so "1.25" reads as 1.25 whatever the machine's
 					// culture; an empty or null value throws.
 					this.hashStockBookValuePerShare.Add(symbol.ToLower().Trim(), float.Parse(json["data"][index]["BookValuePerShare"].ToString(), CultureInfo.GetCultureInfo("en-US")));

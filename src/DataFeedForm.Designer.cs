@@ -210,7 +210,7 @@ namespace RenneBex
                     String dateStr = o["date"].ToString();
 
                     DateTime start_write_file_company = System.DateTime.Now;
-                    JObject pairs = JObject.Parse(contentS).Value<JObject>("data");
+                    JObject pairs = o.Value<JObject>("data");
 
                     foreach (KeyValuePair<string, JToken> pair in pairs)
                     {
@@ -224,10 +224,9 @@ namespace RenneBex
                                 string[] dataArr = new string[dyn.Count];
                                 for (int j = 0; j < dyn.Count; j++)
                                 {
-                                    dataArr[j] = (string)(dyn[j]);
+                                    dataArr[j] = (string)dyn[j];
                                 }
                                 if (start_write_file.Hour > 1 && start_write_file.Hour < 23) writeDATMetaStockIntraday(ref company, dateStr, dataArr);// modification 3.0.3.0
-                                dataArr = null;
                                 break;
                             }
                         }
@@ -244,12 +243,12 @@ namespace RenneBex
                     }
 
                     SetControlPropertyThreadSafe(sttIntradayLb,
-                    "Text", string.Format(STT_UPDATING_INTRADAY));
+                    "Text", STT_UPDATING_INTRADAY);
                     logToFile("Check_Write_Intraday", String.Format("{0}-{1}-{2}-{3}", start_write_file.ToString(), end_get_file.ToString(), start_write_file_company.ToString(), end_write_file_company.ToString()), false);
                 }
                 catch (Exception e)
                 {
-                    SetControlPropertyThreadSafe(sttIntradayLb, "Text", string.Format(STT_UPDATING_INTRADAY));
+                    SetControlPropertyThreadSafe(sttIntradayLb, "Text", STT_UPDATING_INTRADAY);
                     // chưa có kết nối mạng
                     logToFile("WriteIntradayData", e.Message, true);
                     Thread.Sleep(1000);
