@@ -37,10 +37,10 @@ namespace RenneBex
                 string stExchange = DownloadString(URL_MARKET);
                 // Markets are renamed by position: piece i names market i, so "A|B" renames
                 // markets 0 and 1.
-                String[] hashEx = stExchange.Split(new[] { "|" }, StringSplitOptions.None);
-                for (int i = 0; i < hashEx.Length; i++)
+                String[] marketNames = stExchange.Split(new[] { "|" }, StringSplitOptions.None);
+                for (int i = 0; i < marketNames.Length; i++)
                 {
-                    insMarkets[i].Name = hashEx[i];
+                    insMarkets[i].Name = marketNames[i];
                 }
 
                 // stocks.Count is read through COM on every pass.

@@ -111,7 +111,7 @@ namespace RenneBex
                 newsTitleLabel.Bounds = new System.Drawing.Rectangle(15, 245 + 24 * i, 610, 22);
                 newsTitleLabel.Cursor = System.Windows.Forms.Cursors.Hand;
                 newsTitleLabel.Name = i.ToString();
-                newsTitleLabel.Click += new System.EventHandler(this.Title1BT_Click);
+                newsTitleLabel.Click += new System.EventHandler(this.newsTitleLabel_Click);
                 this.newsTitleLabelList.Add(newsTitleLabel);
                 this.Controls.Add(newsTitleLabel);
             }

@@ -358,7 +358,7 @@ namespace RenneBex {
             onStart();
         }
 
-        private void Title1BT_Click(object sender, EventArgs e) {
+        private void newsTitleLabel_Click(object sender, EventArgs e) {
             int labelIndex = int.Parse(((Label)sender).Name);
             if (newsList.Count > labelIndex) {
                 string link = ((News)newsList[labelIndex]).link;

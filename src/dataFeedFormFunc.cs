@@ -41,16 +41,16 @@ namespace RenneBex
                     {
                         client.Encoding = Encoding.UTF8;
                         var json = client.DownloadString(GET_NEWS_URL);
-                        dynamic stuff = JArray.Parse(json);
+                        dynamic newsItems = JArray.Parse(json);
                         // Cleared only after a successful parse, so a failed download keeps the
                         // previous headlines.
                         newsList.Clear();
                         // At most five items, matching the label slots; fewer items leave the
                         // remaining labels showing older text.
-                        for (int i = 0; i < stuff.Count && i < 5; i++)
+                        for (int i = 0; i < newsItems.Count && i < 5; i++)
                         {
-                            String title = stuff[i].title.rendered.ToString();
-                            String link = stuff[i].link.ToString();
+                            String title = newsItems[i].title.rendered.ToString();
+                            String link = newsItems[i].link.ToString();
                             newsList.Add(new News(title, link));
                             // Headlines over 55 characters are cut to 55 plus "...", e.g. 70 chars
                             // becomes 58.
