@@ -75,7 +75,8 @@ namespace DataFeedClient.Tests
                 return;
             }
             float date = DatFile.toDate(DateTime.Now.ToString("yyyyMMdd"));
-            waitFor(() => DatFile.recordCount(candles) >= 4);
+            // Polling the files could hold them open while the window writes, so wait for its last tick.
+            waitFor(() => vnm.lastTimeMetastockIntraday == "103005");
             Assert.Equal(new float[] { date, 91500, 60.8f, 60.8f, 60.8f, 60.8f, 12000 }, DatFile.readRecord(ticks, 1));
             Assert.Equal(new float[] { date, 103005, 61.3f, 61.3f, 61.3f, 61.3f, 4000 }, DatFile.readRecord(ticks, 5));
             Assert.Equal(new float[] { date, 91500, 60.8f, 61.1f, 60.6f, 60.6f, 20000 }, DatFile.readRecord(candles, 1));
